@@ -1,0 +1,8 @@
+namespace Syrofen.DendriticDesigner
+{
+    public interface ICommandLineOptionHelp
+    {
+        string GetCommandLineOptionHelp();
+        bool GetCommandLineOptionIsRequired();
+    }
+}
