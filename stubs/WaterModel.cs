@@ -23,20 +23,20 @@ namespace Syrofen.Domain.ModelingObjects.Water
             Units = new WaterUnits(pipeUnits);
             ActiveScenario = new Scenario(Document.Scenario, Document.FrictionMethod);
 
-            List<IPipe> pipes = new List<IPipe>();
+            Pipes = new List<Pipe>();
 
             foreach (PipeInput input in Document.Pipes)
             {
-                pipes.Add(new Pipe(input, pipeUnits));
+                Pipes.Add(new Pipe(input, pipeUnits));
             }
 
-            Network = new WaterNetwork(pipes);
+            Network = new WaterNetwork(new List<IPipe>(Pipes));
         }
 
         // The flow in each active pipe is the sum of the demands of every node beyond it, seen from the reservoir.
         public void RunActiveScenario()
         {
-            foreach (Pipe pipe in Network.Pipes.Elements())
+            foreach (Pipe pipe in Pipes)
             {
                 pipe.SetFlow(0.0);
             }
@@ -53,7 +53,7 @@ namespace Syrofen.Domain.ModelingObjects.Water
             }
 
             // Parts cut off from the reservoir carry nothing, but may still hold a loop.
-            foreach (Pipe pipe in Network.Pipes.Elements())
+            foreach (Pipe pipe in Pipes)
             {
                 if (pipe.Input.IsActive && !reachedNodes.Contains(pipe.Input.StartNode))
                 {
@@ -71,7 +71,7 @@ namespace Syrofen.Domain.ModelingObjects.Water
 
             Document.Demands.TryGetValue(node, out double total);
 
-            foreach (Pipe pipe in Network.Pipes.Elements())
+            foreach (Pipe pipe in Pipes)
             {
                 bool drawnFromNode = pipe.Input.StartNode == node;
 
@@ -101,6 +101,7 @@ namespace Syrofen.Domain.ModelingObjects.Water
         public Scenario ActiveScenario { get; }
         public WaterNetwork Network { get; }
         private ModelFile Document { get; }
+        private List<Pipe> Pipes { get; }
     }
 
     public class Pipe : IPipe
