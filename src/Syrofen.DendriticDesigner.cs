@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Syrofen.Domain.ModelingObjects.Water;
@@ -55,7 +56,7 @@ namespace Syrofen.DendriticDesigner
                 }
             }
             
-            return "    " + requiredOrOptionalString + "  " + Key + "=\"" + DefaultValue.ToString() + "\" \n        " + HelpMessage + " " + availableUnitsDimension;
+            return "    " + requiredOrOptionalString + "  " + Key + "=\"" + Convert.ToString(DefaultValue, CultureInfo.InvariantCulture) + "\" \n        " + HelpMessage + " " + availableUnitsDimension;
         }
 
         public bool GetCommandLineOptionIsRequired()
@@ -530,7 +531,7 @@ namespace Syrofen.DendriticDesigner
                 "10","15","20","25","32","40","50","65","80","100","125","150","200","250","300","350","400","450","500","600","700","800","900","1000","1200","1400","1600","1800","2000","2400"
             };
 
-            string defaultValue = DefaultFrictionFactor.ToString();
+            string defaultValue = DefaultFrictionFactor.ToString(CultureInfo.InvariantCulture);
 
             for (int i = 0; i < commonPipeSizes.Count; i++)
             {
@@ -605,7 +606,7 @@ namespace Syrofen.DendriticDesigner
                 }
                 else
                 {
-                    frictionCoefficient = DefaultFrictionFactor.ToString();
+                    frictionCoefficient = DefaultFrictionFactor.ToString(CultureInfo.InvariantCulture);
                 }
 
                 PipeSize newPipeSize = new PipeSize(label, nominalDiameter, innerDiameter, frictionCoefficient, UserOptions.DiameterUnit.Value, DiameterDisplayUnit);
@@ -640,20 +641,11 @@ namespace Syrofen.DendriticDesigner
         {
             Label = label;
 
-            if (double.TryParse(nominalDiameter, out double nominalDiameterDouble))
-            {
-                NominalDiameter = nominalDiameterDouble;
-            }
+            NominalDiameter = double.Parse(nominalDiameter, NumberStyles.Float, CultureInfo.InvariantCulture);
 
-            if (double.TryParse(innerDiameter, out double innerDiameterDouble))
-            {
-                InnerDiameter = innerDiameterDouble;
-            }
+            InnerDiameter = double.Parse(innerDiameter, NumberStyles.Float, CultureInfo.InvariantCulture);
 
-            if (double.TryParse(frictionCoefficient, out double hydraulicCoefficientDouble))
-            {
-                FrictionCoefficient = hydraulicCoefficientDouble;
-            }
+            FrictionCoefficient = double.Parse(frictionCoefficient, NumberStyles.Float, CultureInfo.InvariantCulture);
 
             DiameterUnit = diameterUnit;
             InnerDiameterInDisplayUnits = diameterDisplayUnit.ConvertFrom(InnerDiameter, diameterUnit);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -24,9 +25,11 @@ namespace Syrofen.DendriticDesigner.Tests
     { ""Label"": ""P-4"", ""StartNode"": ""J-3"", ""StopNode"": ""R-1"", ""Diameter"": 150, ""Material"": ""Steel"", ""FrictionCoefficient"": 120, ""IsActive"": false } ] }";
 
         private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+        private readonly CultureInfo culture = CultureInfo.CurrentCulture;
 
         public void Dispose()
         {
+            CultureInfo.CurrentCulture = culture;
             Directory.Delete(folder, true);
         }
 
@@ -125,6 +128,7 @@ namespace Syrofen.DendriticDesigner.Tests
         [Fact]
         public void Help_IsPrintedWhenInputAndOutputAreMissing()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             IrrigationDesigner designer = null;
             string output = CaptureConsole(() => designer = new IrrigationDesigner(new Dictionary<string, string>()));
 
@@ -140,6 +144,7 @@ namespace Syrofen.DendriticDesigner.Tests
             }
 
             Assert.Contains("Available Units:  \"m\" \"mm\" \"in\" \"ft\"", output);
+            Assert.Contains("maxgradient=\"0.008\"", output);
         }
 
         [Fact]
@@ -154,6 +159,10 @@ namespace Syrofen.DendriticDesigner.Tests
             Assert.Contains("Value for key velocityunit not recognized: xyz. Default value m/s used instead.", output);
             Assert.Equal("in", options.DiameterUnit.Value.Label);
             Assert.False(options.IsMissingRequiredOption);
+
+            // A locale with a decimal comma still reads the dot as the decimal point.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal(0.01, new UserOptions(Arguments("maxgradient=0.01")).MaxHeadlossGradient.Value);
         }
 
         // A model in in, ft/s and gpm; 150 and 100 gpm are 9.464 and 6.309 L/s. The library in inches, C 150.
@@ -162,6 +171,7 @@ namespace Syrofen.DendriticDesigner.Tests
         [Fact]
         public void PipeLibrary_SizesFromACsvFileInItsOwnUnits()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             string model = @"{ ""Scenario"": ""Base"", ""FrictionMethod"": ""HazenWilliams"",
   ""DiameterUnit"": ""in"", ""VelocityUnit"": ""ft/s"", ""FlowUnit"": ""gpm"", ""Reservoir"": ""R-1"",
   ""Demands"": { ""J-1"": 50, ""J-2"": 100 },
@@ -180,8 +190,9 @@ namespace Syrofen.DendriticDesigner.Tests
         }
 
         [Fact]
-        public void PipeLibrary_FallsBackToDefaultsOrNominalLabels()
+        public void PipeLibrary_FillsMissingColumnsAndRefusesAValueThatDoesNotParse()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             string library = Path.Combine(folder, "library.csv");
 
             File.WriteAllText(library, "Label,InnerDiameter\nSmall,20\n");
@@ -193,6 +204,13 @@ namespace Syrofen.DendriticDesigner.Tests
             PipeLibrary withoutLabel = new PipeLibrary(new UserOptions(Arguments("pipelibrary=" + library, "diameterunit=in")), new SimpleLogger(string.Empty), 1, Unit.Millimeters);
             Assert.Equal(new[] { "2 in", "4 in" }, withoutLabel.PipeSizes.Select(p => p.Label));
             Assert.Equal(50.8, withoutLabel.PipeSizes[0].InnerDiameterInDisplayUnits, 9);
+
+            File.WriteAllText(library, "NominalDiameter\n100\n");
+            PipeLibrary withoutFriction = new PipeLibrary(new UserOptions(Arguments("pipelibrary=" + library)), new SimpleLogger(string.Empty), 2, Unit.Millimeters);
+            Assert.Equal(0.012, withoutFriction.PipeSizes[0].FrictionCoefficient);
+
+            File.WriteAllText(library, "NominalDiameter,InnerDiameter\n100,abc\n");
+            Assert.Throws<FormatException>(() => new PipeLibrary(new UserOptions(Arguments("pipelibrary=" + library)), new SimpleLogger(string.Empty), 1, Unit.Millimeters));
         }
 
         // Manning's, n 0.012: D = (4^(5/3) n Q / (pi S^0.5))^(3/8): 96.1, 87.4, 42.2 mm -> 100, 100, 50.
@@ -202,6 +220,7 @@ namespace Syrofen.DendriticDesigner.Tests
         [InlineData("ModifiedHazenWilliams", new double[] { 100, 80, 40, 150 })]
         public void FrictionMethods_SizeByTheirOwnFormula(string frictionMethod, double[] expectedDiameters)
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             Assert.Equal(0, DoDesign(BranchedModel.Replace("HazenWilliams", frictionMethod)));
             Assert.Equal(expectedDiameters, SavedDiameters());
         }

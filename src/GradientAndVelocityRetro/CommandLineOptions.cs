@@ -2,6 +2,7 @@ using Syrofen.Support.Units;
 using OpenFlows.Water;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace Syrofen.DendriticDesigner
@@ -128,7 +129,7 @@ namespace Syrofen.DendriticDesigner
             {
                 double parsedDouble;
 
-                if (Double.TryParse(ArgumentDictionary[commandLineOption.Key], out parsedDouble))
+                if (Double.TryParse(ArgumentDictionary[commandLineOption.Key], NumberStyles.Float, CultureInfo.InvariantCulture, out parsedDouble))
                 {
                     commandLineOption.SetValue(parsedDouble);
                 }
