@@ -452,14 +452,14 @@ namespace Syrofen.DendriticDesigner
 
             PipeSizes = new List<PipeSize>();
 
-            bool useDefaultPipeLibrary = false;
+            bool externalPipeLibraryImported = false;
 
             if (UserOptions.PipeLibraryFile.Value != string.Empty)
             {
-                useDefaultPipeLibrary = ImportExternalPipeLibrary();
+                externalPipeLibraryImported = ImportExternalPipeLibrary();
             }
 
-            if (!useDefaultPipeLibrary)
+            if (!externalPipeLibraryImported)
             {
                 InitializeDefaultPipeSizes();
             }
