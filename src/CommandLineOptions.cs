@@ -106,7 +106,7 @@ namespace Syrofen.DendriticDesigner
                 catch (Exception ex)
                 {
                     Console.WriteLine("Full filepath for key " + commandLineOption.Key + " not recognized: " + ArgumentDictionary[commandLineOption.Key]);
-                    Console.WriteLine(("Error: " + ex.Message));
+                    Console.WriteLine("Error: " + ex.Message);
                     Console.WriteLine("Proceeding without the specified file.");
 
                     if (commandLineOption.IsRequired)

@@ -199,7 +199,7 @@ namespace Syrofen.DendriticDesigner
 
             int result;
 
-            using (var model = Model = OpenFlowsWater.Open(UserOptions.InputFile.Value))
+            using (Model = OpenFlowsWater.Open(UserOptions.InputFile.Value))
             {
                 GetDisplayUnits();
 
@@ -398,7 +398,6 @@ namespace Syrofen.DendriticDesigner
             }
             else
             {
-                diameterInMeters = 0.0;
                 throw new NotImplementedException();
             }
 
